@@ -27,6 +27,7 @@ internal static class WindowsDriverPackage {
   internal IntPtr SignatureSettings;
  }
  [StructLayout(LayoutKind.Sequential)] struct ProviderCert { internal uint Size; internal IntPtr Context; }
+ [StructLayout(LayoutKind.Sequential)] struct CertContext { internal uint EncodingType; internal IntPtr Encoded; internal uint Length; }
  [DllImport("wintrust.dll", CallingConvention=CallingConvention.StdCall)]
  static extern int WinVerifyTrust(IntPtr window,ref Guid action,ref TrustData data);
  [DllImport("wintrust.dll")] static extern IntPtr WTHelperProvDataFromStateData(IntPtr stateData);
@@ -63,7 +64,11 @@ internal static class WindowsDriverPackage {
    IntPtr certPtr=signer==IntPtr.Zero?IntPtr.Zero:WTHelperGetProvCertFromChain(signer,0);
    if(certPtr!=IntPtr.Zero) {
     var provider2=(ProviderCert)Marshal.PtrToStructure(certPtr,typeof(ProviderCert));
-    using(var cert=new X509Certificate2(provider2.Context))
+    // The certificate is built from the CERT_CONTEXT's encoded bytes, the same certificate that
+    // the native handle wraps.
+    var context=(CertContext)Marshal.PtrToStructure(provider2.Context,typeof(CertContext));
+    var encoded=new byte[context.Length]; Marshal.Copy(context.Encoded,encoded,0,encoded.Length);
+    using(var cert=new X509Certificate2(encoded))
      if(string.Equals(cert.GetNameInfo(X509NameType.SimpleName,false),
       HardwarePublisher,StringComparison.Ordinal)) return;
    }
@@ -84,7 +89,7 @@ internal static class WindowsDriverPackage {
  internal static IList<string> FindPublishedPackages
   (string originalName,Version version,string packagedInf) {
   var result=new List<string>();
-  string folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),"INF");
+  string folder=Path.Combine(ReadInstaller.Windows,"INF");
   foreach(string candidate in Directory.EnumerateFiles(folder,"oem*.inf")) {
    string observed=Path.GetFileName(candidate);
    // The wildcard also accepts names like oemabc.inf; the anchored pattern keeps only oem, digits

@@ -126,7 +126,11 @@ internal sealed class ReadInstaller {
     /// Store folder names and root device IDs.
     /// </summary>
     private static readonly string[] MapperServices = { "Interceptor", "InterceptorKeyboardMouse", "InterceptorKeyboardMouseRelease" };
-    private static readonly string Windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+    /// <summary>
+    /// The SystemRoot environment variable, with the Windows folder as fallback; on Windows both
+    /// name the same folder.
+    /// </summary>
+    internal static readonly string Windows = Environment.GetEnvironmentVariable("SystemRoot") ?? Environment.GetFolderPath(Environment.SpecialFolder.Windows);
     private readonly string folder;
     private readonly Action<string> log;
     private readonly Payload package;
