@@ -33,7 +33,7 @@ public class Jobs : IDisposable {
     [Fact]
     public void OtherArgumentsExitWith87() {
         Assert.Equal(87, Setup("/repair").Code);
-        Assert.Equal(87, Setup("/install", "/uninstall").Code);
+        Assert.Equal(87, Setup("--verify-package", "/install").Code);
     }
 
     [Fact]
