@@ -53,8 +53,8 @@ namespace System.Management {
                                 using (RegistryKey entry = key.OpenSubKey(instance))
                                     rows.Add(Row("PNPDeviceID", @"ROOT\" + device + @"\" + instance, "PNPClass", entry.GetValue("Class") as string, "Present", true));
             } else throw new ArgumentException("Invalid class: " + query);
-            if (parts.Groups[2].Success) rows = rows.Where(row => Regex.Split(parts.Groups[2].Value, @"\s+AND\s+", RegexOptions.IgnoreCase).All(term => Holds(row, term))).ToList();
-            return new ManagementObjectCollection(rows);
+            string[] terms = parts.Groups[2].Success ? Regex.Split(parts.Groups[2].Value, @"\s+AND\s+", RegexOptions.IgnoreCase) : new string[0];
+            return new ManagementObjectCollection(rows.Where(row => terms.All(term => Holds(row, term))).ToList());
         }
         static bool Holds(ManagementObject row, string term) {
             Match test = Regex.Match(term, @"^\s*(\w+)\s*=\s*(?:'([^']*)'|(TRUE|FALSE))\s*$", RegexOptions.IgnoreCase);

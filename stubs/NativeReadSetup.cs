@@ -16,7 +16,7 @@ static class NativeReadSetup {
     static int Main(string[] args) {
         if (args.Length == 2 && args[0] == "--install-control") return Install(Path.GetFullPath(args[1]));
         string inf = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Driver", (string)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NativeRead.json")))["Inf"]);
-        string device = Enum + Field(File.ReadAllText(inf), @"ROOT\\(\w+)") + @"\0000";
+        string device = DeviceKey(File.ReadAllText(inf));
         if (args.Length == 1 && args[0] == "--remove-control") {
             Registry.LocalMachine.DeleteSubKeyTree(device, false);
             return 0;
@@ -47,13 +47,15 @@ static class NativeReadSetup {
             key.SetValue("ErrorControl", 1, RegistryValueKind.DWord);
             key.SetValue("ImagePath", @"\SystemRoot\System32\DriverStore\FileRepository\" + Path.GetFileName(Path.GetDirectoryName(staged)) + @"\" + binary, RegistryValueKind.ExpandString);
         }
-        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Enum + Field(text, @"ROOT\\(\w+)") + @"\0000")) {
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(DeviceKey(text))) {
             key.SetValue("Class", "System");
             key.SetValue("Service", name);
         }
         Console.WriteLine("READ control device configured.");
         return 0;
     }
+    /// <summary>The registry key of the INF's root device, ROOT\X\0000.</summary>
+    static string DeviceKey(string text) { return Enum + Field(text, @"ROOT\\(\w+)") + @"\0000"; }
     static string Field(string text, string pattern) {
         Match match = Regex.Match(text, pattern, RegexOptions.Multiline | RegexOptions.IgnoreCase);
         if (!match.Success) throw new InvalidDataException("The control INF has no " + pattern);

@@ -35,11 +35,11 @@ static class PnPUtil {
         return 0;
     }
     static int Delete(string name) {
-        string record = Path.Combine(Published, Path.GetFileNameWithoutExtension(name) + ".pnf");
+        string published = Path.Combine(Published, Path.GetFileNameWithoutExtension(name)), record = published + ".pnf";
         if (!File.Exists(record)) { Console.Error.WriteLine("Driver package " + name + " is not in the driver store."); return 1; }
         string staged = Path.GetDirectoryName(File.ReadAllText(record));
         if (Directory.Exists(staged)) Directory.Delete(staged, true);
-        File.Delete(Path.Combine(Published, Path.GetFileNameWithoutExtension(name) + ".inf"));
+        File.Delete(published + ".inf");
         File.Delete(record);
         Console.WriteLine("Driver package deleted successfully.");
         return 0;
