@@ -63,10 +63,10 @@ internal static class WindowsDriverPackage {
    IntPtr signer=provider==IntPtr.Zero?IntPtr.Zero:WTHelperGetProvSignerFromChain(provider,0,false,0);
    IntPtr certPtr=signer==IntPtr.Zero?IntPtr.Zero:WTHelperGetProvCertFromChain(signer,0);
    if(certPtr!=IntPtr.Zero) {
-    var provider2=(ProviderCert)Marshal.PtrToStructure(certPtr,typeof(ProviderCert));
+    var providerCert=(ProviderCert)Marshal.PtrToStructure(certPtr,typeof(ProviderCert));
     // The certificate is built from the CERT_CONTEXT's encoded bytes, the same certificate that
     // the native handle wraps.
-    var context=(CertContext)Marshal.PtrToStructure(provider2.Context,typeof(CertContext));
+    var context=(CertContext)Marshal.PtrToStructure(providerCert.Context,typeof(CertContext));
     var encoded=new byte[context.Length]; Marshal.Copy(context.Encoded,encoded,0,encoded.Length);
     using(var cert=new X509Certificate2(encoded))
      if(string.Equals(cert.GetNameInfo(X509NameType.SimpleName,false),
