@@ -314,9 +314,9 @@ internal sealed class ReadInstaller {
         string image = InstalledImage();
         if (image == null) return null;
         string directory = Path.GetDirectoryName(image), name = Path.GetFileName(directory);
-        bool otherEdition = false;
-        foreach (string service in MapperServices) if (name.StartsWith(service + "Control.inf_", StringComparison.OrdinalIgnoreCase)) otherEdition = true;
-        if (otherEdition) {
+        bool editionFolder = false;
+        foreach (string service in MapperServices) if (name.StartsWith(service + "Control.inf_", StringComparison.OrdinalIgnoreCase)) editionFolder = true;
+        if (editionFolder) {
             // GetAttributes serves as an existence probe: it throws when the directory is missing.
             try { File.GetAttributes(directory); return image; }
             catch (DirectoryNotFoundException) { }
