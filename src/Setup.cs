@@ -525,13 +525,13 @@ internal sealed class ReadClassFilters : IDisposable {
             using (RegistryKey key = OpenClass(path, false))
                 foreach (string value in FilterNames) {
                     string[] old = Read(key, value), current = old ?? new string[0];
-                    bool addFirst = value == "UpperFilters";
+                    bool upperFilters = value == "UpperFilters";
                     // Checked for both install and removal, so a class missing its own driver
                     // stops any edit.
-                    if (addFirst && !current.Contains(ClassDrivers[index], NameComparer)) throw new InvalidDataException("Required Windows class driver missing: " + ClassDrivers[index]);
+                    if (upperFilters && !current.Contains(ClassDrivers[index], NameComparer)) throw new InvalidDataException("Required Windows class driver missing: " + ClassDrivers[index]);
                     if (!remove && current.Contains(otherService, NameComparer)) throw new InvalidOperationException("Another READ filter is registered: " + otherService);
-                    if ((addFirst && !remove) || current.Contains(service, NameComparer)) {
-                        string[] next = UpdatedFilters(current, service, addFirst && !remove);
+                    if ((upperFilters && !remove) || current.Contains(service, NameComparer)) {
+                        string[] next = UpdatedFilters(current, service, upperFilters && !remove);
                         // The comparison is ordinal, so an entry differing only in letter case
                         // still produces a change.
                         if (!Equal(old, next)) changes.Add(new Change { Path = path, Value = value, Before = old, After = next });
