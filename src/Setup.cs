@@ -95,8 +95,7 @@ internal static class Setup {
         return true;
     }
     static int RunInstaller(string folder, bool remove) {
-        var installer = new ReadInstaller(folder, Console.WriteLine);
-        return installer.Run(remove);
+        return new ReadInstaller(folder, Console.WriteLine).Run(remove);
     }
     static void ShowError(string message) { Console.Error.WriteLine(message); }
 }
